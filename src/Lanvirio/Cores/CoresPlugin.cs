@@ -16,6 +16,35 @@ using WelmemexCore;
 
 namespace Lanvirio.Cores
 {
+    [BepInPlugin(Guid, "Cores", "1.0.0")]
+    public class CoresPlugin : BaseUnityPlugin
+    {
+        public const string Guid = "lanvirio.cores";
+
+        internal static ManualLogSource Log;
+
+        private void Awake()
+        {
+            Log = Logger;
+            CoreSettings.Bind(Config);
+            Words.Load(Log);
+            PrefabManager.OnVanillaPrefabsAvailable += AddItems;
+            ItemManager.OnItemsRegistered += CoreItems.ApplyStation;
+            ItemManager.OnItemsRegistered += CoreItems.ApplyDescriptions;
+            PrefabManager.OnPrefabsRegistered += CoreItems.AllowOnStands;
+            CoreInfo.UsesChanged += CoreItems.ApplyDescriptions;
+            CoreSettings.Station.SettingChanged += (sender, e) => CoreItems.ApplyStation();
+            CoreSettings.StationLevel.SettingChanged += (sender, e) => CoreItems.ApplyStation();
+        }
+
+        // The items are made once, the first time the game's prefabs are there.
+        private void AddItems()
+        {
+            PrefabManager.OnVanillaPrefabsAvailable -= AddItems;
+            CoreItems.Register();
+        }
+    }
+
     // one definition of which prefab is which tier
     public static class CoreInfo
     {
