@@ -5,6 +5,7 @@ using BepInEx;
 using BepInEx.Logging;
 using Lanvirio.Cores;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace Lanvirio.Cores.Tests;
 
@@ -39,9 +40,42 @@ public static class World
   {
     Paths.ConfigPath = Directory.CreateTempSubdirectory("cores").FullName;
     if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, CoresPlugin.Guid + ".cfg"), config);
-    new GameObject("BepInEx_Manager").AddComponent<CoresPlugin>();
+    Plugin = new GameObject("BepInEx_Manager").AddComponent<CoresPlugin>();
     CoresPlugin.Log.LogEvent += (sender, e) => Logged.Add((e.Level, e.Data.ToString()));
     GameStartup.Run(change);
+  }
+
+  public static CoresPlugin Plugin;
+
+  // A setting changed as the in-game settings window changes it.
+  public static void Set<T>(string section, string key, T value) => Plugin.Config.Bind(section, key, value).Value = value;
+
+  // A core lying on the ground at the origin, near the camera, as the game drops one.
+  public static GameObject Lay(string name) => Object.Instantiate(Prefab(name), Vector3.zero, Quaternion.identity);
+
+  // Runs frames of a tenth of a second for the given time, calling each after every frame.
+  public static void Frames(float seconds, Action each = null)
+  {
+    for (int i = 0; i < Mathf.RoundToInt(seconds * 10f); i++)
+    {
+      Engine.Frame(0.1f);
+      each?.Invoke();
+    }
+  }
+
+  // What the renderer's property block holds under the name.
+  public static Color Block(Renderer renderer, string name)
+  {
+    var block = new MaterialPropertyBlock();
+    renderer.GetPropertyBlock(block);
+    return block.GetColor(name);
+  }
+
+  public static float Cutoff(Renderer renderer)
+  {
+    var block = new MaterialPropertyBlock();
+    renderer.GetPropertyBlock(block);
+    return block.GetFloat("_Cutoff");
   }
 
   public static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
