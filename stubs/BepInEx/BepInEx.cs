@@ -74,10 +74,8 @@ namespace BepInEx.Logging
             if (level != LogLevel.Debug) Console.WriteLine(e.ToString());
         }
 
-        public void LogFatal(object data) { Log(LogLevel.Fatal, data); }
         public void LogError(object data) { Log(LogLevel.Error, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogMessage(object data) { Log(LogLevel.Message, data); }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogDebug(object data) { Log(LogLevel.Debug, data); }
     }
@@ -96,18 +94,7 @@ namespace BepInEx.Configuration
     public class ConfigDescription
     {
         public string Description { get; }
-        public object[] Tags { get; }
-        public ConfigDescription(string description, object acceptableValues = null, params object[] tags)
-        {
-            Description = description ?? "";
-            Tags = tags ?? new object[0];
-        }
-    }
-
-    public class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
+        public ConfigDescription(string description) { Description = description ?? ""; }
     }
 
     public abstract class ConfigEntryBase
@@ -171,7 +158,7 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.OnSettingChanged(this);
+                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
 
@@ -187,7 +174,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
@@ -211,11 +197,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
-        {
-            return Bind(section, key, defaultValue, new ConfigDescription(description));
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             string id = section + "\n" + key;
@@ -226,12 +207,6 @@ namespace BepInEx.Configuration
             _order.Add(entry);
             if (SaveOnConfigSet) Save();
             return entry;
-        }
-
-        internal void OnSettingChanged(ConfigEntryBase entry)
-        {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet) Save();
         }
 
         public void Save()

@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         RGB24 = 3,
         RGBA32 = 4,
-        ARGB32 = 5,
         RGBAHalf = 17,
         RGBAFloat = 20,
     }
@@ -17,10 +16,7 @@ namespace UnityEngine
     public enum RenderTextureFormat
     {
         ARGB32 = 0,
-        ARGBHalf = 2,
         Default = 7,
-        DefaultHDR = 9,
-        ARGBFloat = 11,
     }
 
     public enum TextureWrapMode
@@ -35,13 +31,11 @@ namespace UnityEngine
     {
         Point = 0,
         Bilinear = 1,
-        Trilinear = 2,
     }
 
     public enum SpriteMeshType
     {
         FullRect = 0,
-        Tight = 1,
     }
 
     public struct Bounds
@@ -57,12 +51,6 @@ namespace UnityEngine
         // Half the size on each axis.
         public Vector3 extents { get; set; }
 
-        public Vector3 size
-        {
-            get { return extents * 2f; }
-            set { extents = value * 0.5f; }
-        }
-
         public Vector3 min { get { return center - extents; } }
         public Vector3 max { get { return center + extents; } }
 
@@ -75,11 +63,6 @@ namespace UnityEngine
             hi = new Vector3(Math.Max(hi.x, point.x), Math.Max(hi.y, point.y), Math.Max(hi.z, point.z));
             extents = (hi - lo) * 0.5f;
             center = lo + extents;
-        }
-
-        public override string ToString()
-        {
-            return "Center: " + center + ", Extents: " + extents;
         }
     }
 
@@ -99,8 +82,6 @@ namespace UnityEngine
             for (int i = 0; i < UvChannels; i++) _uvs[i] = new Vector2[0];
         }
 
-        public int vertexCount { get { return _vertices.Length; } }
-
         public Bounds bounds { get; set; }
 
         // Setting fewer vertices than the triangles use is refused. When the count changes,
@@ -115,19 +96,6 @@ namespace UnityEngine
         {
             get { return (Vector3[])_normals.Clone(); }
             set { _normals = Channel(Copy(value, "normals"), "normals"); }
-        }
-
-        // Tangent directions with the bitangent's sign in w; RecalculateTangents fills them.
-        public Vector4[] tangents
-        {
-            get { return (Vector4[])_tangents.Clone(); }
-            set { _tangents = Channel(Copy(value, "tangents"), "tangents"); }
-        }
-
-        public Vector2[] uv
-        {
-            get { return (Vector2[])_uvs[0].Clone(); }
-            set { _uvs[0] = Channel(Copy(value, "uv"), "uv"); }
         }
 
         // Every index must name a vertex and the count must be a multiple of 3. Setting them
@@ -318,15 +286,6 @@ namespace UnityEngine
             }
         }
 
-        // The name PropertyToID gave this id for, or null for an id it never gave.
-        internal static string IDToName(int id)
-        {
-            lock (IdsLock)
-            {
-                return id >= 1 && id <= NamesById.Count ? NamesById[id - 1] : null;
-            }
-        }
-
         public int GetPropertyCount() { return _names.Length; }
 
         public ShaderPropertyType GetPropertyType(int propertyIndex)
@@ -341,12 +300,6 @@ namespace UnityEngine
             return _names[propertyIndex];
         }
 
-        // The index of the property with this name, or -1.
-        public int FindPropertyIndex(string propertyName)
-        {
-            return Array.IndexOf(_names, propertyName);
-        }
-
         internal bool Declares(int nameID)
         {
             return Array.IndexOf(_ids, nameID) >= 0;
@@ -359,7 +312,7 @@ namespace UnityEngine
         }
     }
 
-    // Values by property id; colours and vectors share one slot per id, as do floats and ints.
+    // Values by property id; floats and ints share one slot per id.
     // A value may be set on a property the shader lacks; it is stored all the same.
     public class Material : Object
     {
@@ -411,18 +364,6 @@ namespace UnityEngine
             set { _queue = value < 0 ? FromShader : value; }
         }
 
-        public Color color
-        {
-            get { return GetColor("_Color"); }
-            set { SetColor("_Color", value); }
-        }
-
-        public Texture mainTexture
-        {
-            get { return GetTexture("_MainTex"); }
-            set { SetTexture("_MainTex", value); }
-        }
-
         // True when the shader declares the property.
         public bool HasProperty(string name) { return name != null && _shader.Declares(Shader.PropertyToID(name)); }
         public bool HasProperty(int nameID) { return _shader.Declares(nameID); }
@@ -432,19 +373,10 @@ namespace UnityEngine
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { _vectors[nameID] = PropertyValues.ToVector(value); }
 
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
-        public Vector4 GetVector(int nameID) { return Get(_vectors, nameID); }
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
-        public void SetVector(int nameID, Vector4 value) { _vectors[nameID] = value; }
-
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
-        public float GetFloat(int nameID) { return Get(_floats, nameID); }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { _floats[nameID] = value; }
 
-        // Ints are kept as floats, so GetFloat reads what SetInt wrote and the other way round.
-        public int GetInt(string name) { return GetInt(Shader.PropertyToID(name)); }
-        public int GetInt(int nameID) { return (int)GetFloat(nameID); }
+        // Ints are kept as floats.
         public void SetInt(string name, int value) { SetInt(Shader.PropertyToID(name), value); }
         public void SetInt(int nameID, int value) { SetFloat(nameID, value); }
 
@@ -452,17 +384,6 @@ namespace UnityEngine
         public Texture GetTexture(int nameID) { return _textures.TryGetValue(nameID, out Texture t) ? t : null; }
         public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
         public void SetTexture(int nameID, Texture value) { _textures[nameID] = value; }
-
-        public string[] shaderKeywords
-        {
-            get { return _keywords.ToArray(); }
-            set
-            {
-                _keywords.Clear();
-                if (value == null) return;
-                foreach (string k in value) EnableKeyword(k);
-            }
-        }
 
         public void EnableKeyword(string keyword)
         {
@@ -481,13 +402,6 @@ namespace UnityEngine
             else _tags[tag] = val;
         }
 
-        // The override tag where one is set, else the default (the shaders here declare no tags).
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue = "")
-        {
-            if (tag != null && _tags.TryGetValue(tag, out string value)) return value;
-            return defaultValue;
-        }
-
         static T Get<T>(Dictionary<int, T> values, int nameID)
         {
             return values.TryGetValue(nameID, out T value) ? value : default(T);
@@ -500,25 +414,19 @@ namespace UnityEngine
         readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
         readonly Dictionary<int, float> _floats = new Dictionary<int, float>();
 
-        public bool isEmpty { get { return _vectors.Count == 0 && _floats.Count == 0; } }
-
         public void Clear()
         {
             _vectors.Clear();
             _floats.Clear();
         }
 
-        public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
         public void SetColor(int nameID, Color value) { _vectors[nameID] = PropertyValues.ToVector(value); }
         public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
         public Color GetColor(int nameID) { return PropertyValues.ToColor(GetVector(nameID)); }
 
-        public void SetVector(string name, Vector4 value) { SetVector(Shader.PropertyToID(name), value); }
         public void SetVector(int nameID, Vector4 value) { _vectors[nameID] = value; }
-        public Vector4 GetVector(string name) { return GetVector(Shader.PropertyToID(name)); }
         public Vector4 GetVector(int nameID) { return _vectors.TryGetValue(nameID, out Vector4 v) ? v : Vector4.zero; }
 
-        public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
         public void SetFloat(int nameID, float value) { _floats[nameID] = value; }
         public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
         public float GetFloat(int nameID) { return _floats.TryGetValue(nameID, out float f) ? f : 0f; }
@@ -603,7 +511,6 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         readonly TextureFormat _format;
-        readonly int _mipmapCount;
         Color[] _pixels; // the scripts' copy; null once no longer readable
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
@@ -613,21 +520,10 @@ namespace UnityEngine
             if (!Enum.IsDefined(typeof(TextureFormat), textureFormat))
                 throw new ArgumentException("unsupported texture format " + textureFormat, nameof(textureFormat));
             _format = textureFormat;
-            int levels = 1;
-            if (mipChain)
-                for (int size = Math.Max(width, height); size > 1; size /= 2) levels++;
-            _mipmapCount = levels;
             _pixels = new Color[width * height];
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = Stored(_pixels[i]);
             Array.Copy(_pixels, Texels, _pixels.Length);
         }
-
-        public TextureFormat format { get { return _format; } }
-
-        // 1 without a mip chain; with one, every level down to 1 × 1.
-        public int mipmapCount { get { return _mipmapCount; } }
-
-        public bool isReadable { get { return _pixels != null; } }
 
         internal override bool EightBit { get { return _format != TextureFormat.RGBAHalf && _format != TextureFormat.RGBAFloat; } }
         internal override bool NoAlpha { get { return _format == TextureFormat.RGB24; } }
@@ -657,12 +553,6 @@ namespace UnityEngine
         }
 
         // Coordinates outside the texture wrap or clamp as the wrap mode says.
-        public void SetPixel(int x, int y, Color color)
-        {
-            Readable();
-            _pixels[Index(x, y)] = Stored(color);
-        }
-
         public Color GetPixel(int x, int y)
         {
             Readable();
@@ -715,8 +605,6 @@ namespace UnityEngine
         readonly RenderTextureFormat _format;
         bool _temporary;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : base(width, height)
         {
             if (!Enum.IsDefined(typeof(RenderTextureFormat), format))
@@ -727,9 +615,6 @@ namespace UnityEngine
 
         // The target that ReadPixels reads from; Graphics.Blit sets it to its destination.
         public static RenderTexture active { get; set; }
-
-        public int depth { get { return _depth; } }
-        public RenderTextureFormat format { get { return _format; } }
 
         internal override bool EightBit { get { return _format == RenderTextureFormat.ARGB32 || _format == RenderTextureFormat.Default; } }
 
@@ -844,18 +729,11 @@ namespace UnityEngine
     {
         Texture2D _texture;
         Rect _rect;
-        Vector2 _pivot;
         float _pixelsPerUnit;
 
         Sprite() { }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
-        {
-            return Create(texture, rect, pivot, 100f, 0u, SpriteMeshType.Tight);
-        }
-
-        // rect is in texels of the texture and must lie inside it; pivot is a fraction of the rect
-        // (0.5, 0.5 is its centre).
+        // rect is in texels of the texture and must lie inside it.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture));
@@ -867,16 +745,12 @@ namespace UnityEngine
             {
                 _texture = texture,
                 _rect = rect,
-                _pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
                 _pixelsPerUnit = pixelsPerUnit,
             };
         }
 
         public Texture2D texture { get { return _texture; } }
         public Rect rect { get { return _rect; } }
-
-        // In texels from the rect's lower left corner, as the engine reports it.
-        public Vector2 pivot { get { return _pivot; } }
 
         public float pixelsPerUnit { get { return _pixelsPerUnit; } }
     }
@@ -887,7 +761,6 @@ namespace UnityEngine.Rendering
     public enum ShaderPropertyType
     {
         Color = 0,
-        Vector = 1,
         Float = 2,
         Range = 3,
         Texture = 4,
@@ -897,32 +770,20 @@ namespace UnityEngine.Rendering
     {
         Zero = 0,
         One = 1,
-        DstColor = 2,
-        SrcColor = 3,
-        OneMinusDstColor = 4,
         SrcAlpha = 5,
-        OneMinusSrcColor = 6,
-        DstAlpha = 7,
-        OneMinusDstAlpha = 8,
-        SrcAlphaSaturate = 9,
         OneMinusSrcAlpha = 10,
     }
 
     public enum RenderQueue
     {
-        Background = 1000,
         Geometry = 2000,
         AlphaTest = 2450,
-        GeometryLast = 2500,
         Transparent = 3000,
-        Overlay = 4000,
     }
 
     public enum ShadowCastingMode
     {
         Off = 0,
         On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3,
     }
 }

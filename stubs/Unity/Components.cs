@@ -76,7 +76,7 @@ namespace UnityEngine
             {
                 All.RemoveAll(c => c.destroyed);
                 foreach (Camera c in All)
-                    if (c.gameObject != null && c.isActiveAndEnabled && c.tag == "MainCamera") return c;
+                    if (c.gameObject != null && c.isActiveAndEnabled && c.gameObject.tag == "MainCamera") return c;
                 return null;
             }
         }

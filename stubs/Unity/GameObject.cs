@@ -61,12 +61,6 @@ namespace UnityEngine
             foreach (Component c in components) if (type.IsInstanceOfType(c)) return c;
             return null;
         }
-        public T[] GetComponents<T>()
-        {
-            var found = new List<T>();
-            foreach (Component c in components) if (c is T t) found.Add(t);
-            return found.ToArray();
-        }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
         {
@@ -129,7 +123,6 @@ namespace UnityEngine
         public GameObject gameObject { get { return _gameObject; } internal set { _gameObject = value; } }
         public Transform transform { get { return _gameObject.transform; } }
         public override string name { get { return _gameObject.name; } set { _gameObject.name = value; } }
-        public string tag { get { return _gameObject.tag; } set { _gameObject.tag = value; } }
 
         public T GetComponent<T>() { return _gameObject.GetComponent<T>(); }
         public Component GetComponent(Type type) { return _gameObject.GetComponent(type); }
@@ -176,15 +169,9 @@ namespace UnityEngine
         public int childCount { get { return children.Count; } }
         public Transform GetChild(int index) { return children[index]; }
 
-        public Transform parent
-        {
-            get { return _parent; }
-            set { SetParent(value); }
-        }
+        public Transform parent { get { return _parent; } }
 
         internal void SetParentRaw(Transform p) { _parent = p; }
-
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         // worldPositionStays keeps the world place, turn and size; otherwise the local values stay.
         public void SetParent(Transform p, bool worldPositionStays)
@@ -256,7 +243,6 @@ namespace UnityEngine
     {
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     // The host's side of the engine loop: one call runs one frame.
@@ -272,7 +258,6 @@ namespace UnityEngine
         {
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             live.RemoveAll(mb => mb.destroyed);
             foreach (MonoBehaviour mb in live.ToArray())
             {

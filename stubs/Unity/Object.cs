@@ -49,11 +49,7 @@ namespace UnityEngine
             obj.OnDestroyed();
         }
 
-        public static void DestroyImmediate(Object obj) { Destroy(obj); }
-
         internal virtual void OnDestroyed() { destroyed = true; }
-
-        public static T Instantiate<T>(T original) where T : Object { return Instantiate(original, null); }
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
@@ -67,9 +63,8 @@ namespace UnityEngine
         // between objects of the tree point at their copies, assets stay shared.
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
-            if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original is GameObject g ? g : (original as Component)?.gameObject;
-            if (source == null) return (T)Copier.CopyAsset(original);
+            if (source == null) throw new ArgumentException("only GameObjects and components are instantiated here");
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject copy = source.CloneTree(map);
             copy.name = source.name + "(Clone)";
@@ -86,15 +81,6 @@ namespace UnityEngine
     // to their copies where they lie inside the copied tree.
     internal static class Copier
     {
-        public static Object CopyAsset(Object original)
-        {
-            ConstructorInfo copyCtor = original.GetType().GetConstructor(new[] { original.GetType() });
-            if (copyCtor == null) throw new NotSupportedException("cannot copy " + original.GetType().Name);
-            Object copy = (Object)copyCtor.Invoke(new object[] { original });
-            copy.name = original.name + "(Clone)";
-            return copy;
-        }
-
         public static void CopyFields(object from, object to, Dictionary<object, object> map)
         {
             for (Type t = from.GetType(); t != null && t != typeof(Object); t = t.BaseType)

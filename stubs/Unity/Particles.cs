@@ -37,22 +37,6 @@ namespace UnityEngine
             this.colorKeys = (GradientColorKey[])colorKeys.Clone();
             this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
         }
-
-        // Linear between the keys, held flat beyond the first and last.
-        public Color Evaluate(float time)
-        {
-            Color c = Blend(colorKeys.Length, i => colorKeys[i].time, i => colorKeys[i].color, time);
-            c.a = Blend(alphaKeys.Length, i => alphaKeys[i].time, i => new Color(alphaKeys[i].alpha, 0f, 0f), time).r;
-            return c;
-        }
-
-        private static Color Blend(int count, Func<int, float> at, Func<int, Color> value, float time)
-        {
-            if (time <= at(0)) return value(0);
-            for (int i = 1; i < count; i++)
-                if (time <= at(i)) return Color.Lerp(value(i - 1), value(i), Mathf.InverseLerp(at(i - 1), at(i), time));
-            return value(count - 1);
-        }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
@@ -123,9 +107,6 @@ namespace UnityEngine
         public bool isPlaying { get { return _playing; } }
         public bool isEmitting { get { return _playing && _settings.emissionEnabled; } }
         public int particleCount { get { return _ages.Count; } }
-
-        public void Play() { _decided = _playing = true; }
-        public void Stop() { _decided = true; _playing = false; }
 
         // Ages the live particles and emits rateOverTime a second while playing and emitting.
         internal void Step(float dt)
