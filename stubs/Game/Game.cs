@@ -12,7 +12,6 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public int m_stack = 1;
         public SharedData m_shared = new SharedData();
 
         [Serializable]
@@ -99,7 +98,6 @@ public class Recipe : UnityEngine.Object
 {
     public ItemDrop m_item;
     public int m_amount = 1;
-    public bool m_enabled = true;
     public CraftingStation m_craftingStation;
     public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
