@@ -20,6 +20,10 @@ namespace WelmemexCore
 
         public static System.Reflection.MethodInfo RequireMethod(Type type, string name, Type[] parameters)
         {
+            if (type == null)
+            {
+                throw new InvalidOperationException("Method " + name + " asked for on a type that is not there");
+            }
             System.Reflection.MethodInfo method = HarmonyLib.AccessTools.Method(type, name, parameters);
             if (method == null)
             {

@@ -96,9 +96,9 @@ namespace WelmemexCore
             {
                 return fallback;
             }
-            // Add is false on a repeat, so each key warns once. A key missed before Load is still
-            // marked, so it never warns later.
-            if (Missing.Add(key) && _log != null)
+            // Add is false on a repeat, so each key warns once. A key missed before Load is not
+            // marked, so it warns when it is missed again after.
+            if (_log != null && Missing.Add(key))
             {
                 _log.LogWarning("words: nothing under \"" + key + "\" in lang/en.json; the key is shown instead");
             }

@@ -146,4 +146,16 @@ public class ItemsTests
     // A base with a mesh is reshaped as before.
     Assert.NotNull(World.Prefab("HaugrCore").GetComponentInChildren<CoreInside>(true));
   }
+
+  // Where the emission map takes the tint and the darkening, the emission colour keeps its old
+  // level in white, so a dark kind is not darkened twice.
+  [Fact]
+  public void ATintedEmissionMapIsDarkenedOnce() => World.Run(ATintedEmissionMapIsDarkenedOnceBody);
+
+  private static void ATintedEmissionMapIsDarkenedOnceBody()
+  {
+    World.Start(h => Object.Destroy(h.Find("SurtlingCore/model").GetComponent<MeshFilter>()));
+    Material vollr = World.Prefab("VollrCore").transform.Find("model").GetComponent<MeshRenderer>().sharedMaterial;
+    Assert.Equal(new Color(1.5f, 1.5f, 1.5f, 1.5f), vollr.GetColor("_EmissionColor"));
+  }
 }

@@ -131,6 +131,8 @@ public class LiveTests
   {
     World.Start();
     Renderer ore = Drawing(World.Lay("HaugrCore"), "ore");
+    GameObject aska = World.Lay("AskaCore");
+    Renderer hot = Drawing(aska, "hot");
     World.Frames(1f);
     Assert.True(ore.enabled);
     World.Set("Look", "Inside", false);
@@ -143,6 +145,10 @@ public class LiveTests
     World.Frames(0.5f);
     float held = World.Cutoff(ore);
     World.Frames(5f, () => Assert.Equal(held, World.Cutoff(ore)));
+    // A held drawing that glows with its crystal still dims with it.
+    World.Set("Look", "Brightness", 0.5f);
+    World.Frames(1f);
+    Assert.Equal(Glow(aska) / Full(aska), World.Block(hot, "_EmissionColor").maxColorComponent / hot.GetComponent<CoreInside>().Light.maxColorComponent, 4);
   }
 
   // Job 11: up close, with Veins on, bright sweeps run through the veins now and then.

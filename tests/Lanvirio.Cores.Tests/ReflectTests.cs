@@ -15,6 +15,7 @@ public class ReflectTests
     Assert.Equal("Type not found: NoSuchType", Assert.Throws<InvalidOperationException>(() => Reflect.RequireType("NoSuchType")).Message);
     Assert.Equal("GetItemPrefab", Reflect.RequireMethod(typeof(ObjectDB), "GetItemPrefab", new[] { typeof(string) }).Name);
     Assert.Equal("Method not found: ObjectDB.GetItemPrefab", Assert.Throws<InvalidOperationException>(() => Reflect.RequireMethod(typeof(ObjectDB), "GetItemPrefab", new[] { typeof(int) })).Message);
+    Assert.Equal("Method GetItemPrefab asked for on a type that is not there", Assert.Throws<InvalidOperationException>(() => Reflect.RequireMethod(null, "GetItemPrefab", new[] { typeof(string) })).Message);
     Assert.Equal("m_items", Reflect.RequireField(typeof(ObjectDB), "m_items").Name);
     Assert.Equal("Field not found: ObjectDB.m_nothing", Assert.Throws<InvalidOperationException>(() => Reflect.RequireField(typeof(ObjectDB), "m_nothing")).Message);
     Assert.Equal("Field m_items asked for on a type that is not there", Assert.Throws<InvalidOperationException>(() => Reflect.RequireField(null, "m_items")).Message);

@@ -13,6 +13,8 @@ public class WordsTests
 
   private static void LinesFollowTheLanguageWithEnglishBehindBody()
   {
+    // A key missed before the words load still warns once they have.
+    Words.T("cores_nothing");
     World.Start();
     LocalizationManager.Instance.GetLocalization().AddJsonFile("German", "{ \"cores_name_haugr\": \"Haugr-Kern\", \"cores_count\": \"{0} von {1}\" }");
     Localization.instance.SetLanguage("German");

@@ -42,6 +42,7 @@ internal class CoreInside : MonoBehaviour
   private float _nextLook;
   private bool _far;
   private bool _held;
+  private float _since;
 
   private void Start()
   {
@@ -65,13 +66,15 @@ internal class CoreInside : MonoBehaviour
       if (far != _far)
       {
         _far = far;
-        // A far drawing is written once and then left alone until the distance changes.
-        _held = false;
+        _since = Time.time;
       }
+      // A far drawing stands still where it was when it went far, and is written once each look
+      // so its glow still follows the crystal's.
+      _held = false;
     }
-    if (!_renderer.enabled || (_far && _held)) return; // off, or far and already written once
+    if (!_renderer.enabled || (_far && _held)) return; // off, or far and already written this look
     _held = _far;
-    float t = Time.time + _phase;
+    float t = (_far ? _since : Time.time) + _phase;
     // Night drawings bob a little on top of their drift.
     float swing = Way == SkinWay.Night && transform.parent != null ? 0.025f * Mathf.Sin(t * 0.6f) : 0f;
     // A manoeuvre of -1 means there is no cutoff to write.

@@ -139,7 +139,7 @@ namespace Lanvirio.Cores
         private static void Reach(float end, int corner, out float from, out float to)
         {
             // For example, with end at 0.15 even corners cover 0.35 to 1 and odd corners cover 0
-            // to 0.5, so Gap keeps each island clear of its gate.
+            // to 0.65, so Gap keeps each island clear of its gate.
             from = corner % 2 == 0 ? end + Gap : 0f;
             to = corner % 2 == 0 ? 1f : 1f - end - Gap;
         }
@@ -415,7 +415,7 @@ namespace Lanvirio.Cores
             return half / (span.magnitude * skew);
         }
 
-        // A wall from an edge inward toward the centre, facing away from the given point
+        // A wall from an edge inward toward the centre, facing the given point
         private static void Wall(
             List<Vector3> verts, List<Vector3> normals, List<int> tris,
             Vector3 a, Vector3 b, Vector3 window)

@@ -381,8 +381,9 @@ namespace Lanvirio.Cores
                 // A black tint would make this a division by zero, so it is treated as 1.
                 if (tv < 0.001f) tv = 1f;
                 // Worked example: a current colour of (0.2, 0.5, 0.1) has level 0.5. With tint (1,
-                // 0.5, 0), tv 1 and darken 0.8, the result is (0.4, 0.2, 0).
-                Color value = voice * (level / tv) * darken;
+                // 0.5, 0), tv 1 and darken 0.8, the result is (0.4, 0.2, 0). A shifted map is
+                // darkened already, so its white is not darkened again.
+                Color value = voice * (level / tv) * (mapShifted && emission ? 1f : darken);
                 // Alpha is kept from the old colour; only the hue and level change.
                 value.a = current.a;
                 m.SetColor(name, value);
