@@ -131,18 +131,18 @@ namespace Lanvirio.Cores
         static bool _dumped;
 
         // Picks the first name of each ingredient that exists in the game.
-        static Jotunn.Configs.RequirementConfig[] Resolve(CoreKind spec) {
-            List<Jotunn.Configs.RequirementConfig> reqs = new List<Jotunn.Configs.RequirementConfig>();
+        static RequirementConfig[] Resolve(CoreKind spec) {
+            List<RequirementConfig> reqs = new List<RequirementConfig>();
             foreach (CoreNeed need in spec.Needs) {
                 string found = null;
                 // Names is in order of preference: the first one that exists as a prefab wins.
                 foreach (string n in need.Names) if (PrefabManager.Instance.GetPrefab(n) != null) { found = n; break; }
                 // Amount per level is 0 and the last argument is Jotunn's recover flag.
-                if (found != null) reqs.Add(new Jotunn.Configs.RequirementConfig(found, need.Amount, 0, true));
+                if (found != null) reqs.Add(new RequirementConfig(found, need.Amount, 0, true));
                 else {
                     // A missing ingredient is still listed under its first name rather than
                     // dropped, so the recipe keeps its full cost. Names needs at least one entry.
-                    reqs.Add(new Jotunn.Configs.RequirementConfig(need.Names[0], need.Amount, 0, true));
+                    reqs.Add(new RequirementConfig(need.Names[0], need.Amount, 0, true));
                     List<string> likes = new List<string>();
                     if (ObjectDB.instance != null)
                         foreach (GameObject o in ObjectDB.instance.m_items)
@@ -301,17 +301,17 @@ namespace Lanvirio.Cores
             foreach (Renderer r in prefab.GetComponentsInChildren<Renderer>(true))
             {
                 // The cage keeps its own look.
-                if (r.name == "nif_core_cage") continue;
+                if (r.name == CoreShape.CageName) continue;
 
                 // A disabled renderer that holds the crystal is left dark.
-                Transform crystal = r.transform.Find("nif_core_crystal");
+                Transform crystal = r.transform.Find(CoreShape.CrystalName);
                 if (!r.enabled && crystal != null) continue;
                 renderers++;
 
                 Material[] mats = r.sharedMaterials;
                 if (mats == null) continue;
                 // The crystal's own material is tinted in place.
-                if (r.name == "nif_core_crystal")
+                if (r.name == CoreShape.CrystalName)
                 {
                     foreach (Material cm in mats)
                         if (cm != null) colours += Paint(cm, tint, darken, label, r.name);
@@ -376,14 +376,14 @@ namespace Lanvirio.Cores
                 bool emission = name.IndexOf("Emissi", StringComparison.OrdinalIgnoreCase) >= 0;
                 // When the emission map already carries the hue, emission properties get white at
                 // the old level. Without this the colour would be multiplied by the tint twice.
-                Color voice = mapShifted && emission ? Color.white : tint;
-                float tv = voice.maxColorComponent;
+                Color paint = mapShifted && emission ? Color.white : tint;
+                float tv = paint.maxColorComponent;
                 // A black tint would make this a division by zero, so it is treated as 1.
                 if (tv < 0.001f) tv = 1f;
                 // Worked example: a current colour of (0.2, 0.5, 0.1) has level 0.5. With tint (1,
                 // 0.5, 0), tv 1 and darken 0.8, the result is (0.4, 0.2, 0). A shifted map is
                 // darkened already, so its white is not darkened again.
-                Color value = voice * (level / tv) * (mapShifted && emission ? 1f : darken);
+                Color value = paint * (level / tv) * (mapShifted && emission ? 1f : darken);
                 // Alpha is kept from the old colour; only the hue and level change.
                 value.a = current.a;
                 m.SetColor(name, value);
