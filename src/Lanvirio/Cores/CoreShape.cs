@@ -25,7 +25,7 @@ namespace Lanvirio.Cores
 
         internal const float VeinIdle = 0f;
 
-        private static UnityEngine.Mesh[] _veinMeshes;
+        private static Mesh[] _veinMeshes;
 
         // The length of each vein, measured along the line it is drawn on
         private static float[] _veinLengths;
@@ -72,8 +72,8 @@ namespace Lanvirio.Cores
         private static Material _stone;
         private static bool _stoneTried;
 
-        private static readonly System.Collections.Generic.Dictionary<SkinPicture, Texture2D> _pictures =
-            new System.Collections.Generic.Dictionary<SkinPicture, Texture2D>();
+        private static readonly Dictionary<SkinPicture, Texture2D> _pictures =
+            new Dictionary<SkinPicture, Texture2D>();
 
         private static float Roll(System.Random rng)
         {
@@ -806,25 +806,25 @@ namespace Lanvirio.Cores
             return u;
         }
 
-        private static UnityEngine.Color RefinedEitr()
+        private static Color RefinedEitr()
         {
-            var fallback = new UnityEngine.Color(0.35f, 0.55f, 1f);
-            var source = Jotunn.Managers.PrefabManager.Instance.GetPrefab("Eitr");
+            var fallback = new Color(0.35f, 0.55f, 1f);
+            var source = PrefabManager.Instance.GetPrefab("Eitr");
             if (source == null)
             {
-                Lanvirio.Cores.CoresPlugin.Log.LogWarning("no Eitr item to take the colour of refined eitr from; using a blue");
+                CoresPlugin.Log.LogWarning("no Eitr item to take the colour of refined eitr from; using a blue");
                 return fallback;
             }
 
-            var light = source.GetComponentInChildren<UnityEngine.Light>(true);
+            var light = source.GetComponentInChildren<Light>(true);
             // The item's light is tried first, then the first hued colour among each material's
             // emission, tint and plain colour, in that order.
             if (light != null && Saturated(light.color))
             {
-                Lanvirio.Cores.CoresPlugin.Log.LogInfo("refined eitr colour from its light: " + light.color);
+                CoresPlugin.Log.LogInfo("refined eitr colour from its light: " + light.color);
                 return WelmemexCore.Looks.Full(light.color);
             }
-            foreach (var renderer in source.GetComponentsInChildren<UnityEngine.Renderer>(true))
+            foreach (var renderer in source.GetComponentsInChildren<Renderer>(true))
             {
                 foreach (var m in renderer.sharedMaterials)
                 {
@@ -842,21 +842,21 @@ namespace Lanvirio.Cores
                         var c = m.GetColor(name);
                         if (Saturated(c))
                         {
-                            Lanvirio.Cores.CoresPlugin.Log.LogInfo("refined eitr colour from " + renderer.name + " " + name + ": " + c);
+                            CoresPlugin.Log.LogInfo("refined eitr colour from " + renderer.name + " " + name + ": " + c);
                             return WelmemexCore.Looks.Full(c);
                         }
                     }
                 }
             }
-            Lanvirio.Cores.CoresPlugin.Log.LogWarning("the Eitr item has no colour to its light or glow; using a blue");
+            CoresPlugin.Log.LogWarning("the Eitr item has no colour to its light or glow; using a blue");
             return fallback;
         }
 
         // A colour clear enough of grey and of black to call a hue
-        private static bool Saturated(UnityEngine.Color c)
+        private static bool Saturated(Color c)
         {
             float top = c.maxColorComponent;
-            float low = UnityEngine.Mathf.Min(c.r, UnityEngine.Mathf.Min(c.g, c.b));
+            float low = Mathf.Min(c.r, Mathf.Min(c.g, c.b));
             // For example, (0.35, 0.55, 1) gives (1 - 0.35) / 1 = 0.65 and passes, while (0.5,
             // 0.45, 0.45) gives 0.1 and fails.
             return top > 0.05f && (top - low) / top > 0.25f;
@@ -1047,18 +1047,18 @@ namespace Lanvirio.Cores
         }
 
         // A mesh rasterised into a colour and depth buffer, each face one flat shade
-        private static void Draw(UnityEngine.Color[] colour, float[] depth, int big, UnityEngine.Mesh mesh,
-            UnityEngine.Quaternion turn, float size, float scale, System.Func<UnityEngine.Vector3, UnityEngine.Color> shade)
+        private static void Draw(Color[] colour, float[] depth, int big, Mesh mesh,
+            Quaternion turn, float size, float scale, Func<Vector3, Color> shade)
         {
             var v = mesh.vertices;
             var t = mesh.triangles;
-            var pixel = new UnityEngine.Vector3[v.Length];
+            var pixel = new Vector3[v.Length];
             for (int i = 0; i < v.Length; i++)
             {
                 var p = turn * (v[i] * size);
                 // Pixel y grows upward, matching texture rows counted from the bottom, and a
                 // smaller z is nearer.
-                pixel[i] = new UnityEngine.Vector3(
+                pixel[i] = new Vector3(
                     (big * 0.5f) + (p.x * scale), (big * 0.5f) + (p.y * scale), p.z);
             }
             for (int i = 0; i < t.Length; i += 3)
@@ -1068,15 +1068,15 @@ namespace Lanvirio.Cores
                 var c = pixel[t[i + 2]];
                 float area = ((b.x - a.x) * (c.y - a.y)) - ((c.x - a.x) * (b.y - a.y));
                 // Degenerate triangles are skipped so the weights below never divide by zero.
-                if (UnityEngine.Mathf.Abs(area) < 0.0001f) { continue; }
-                var normal = UnityEngine.Vector3.Cross(
+                if (Mathf.Abs(area) < 0.0001f) { continue; }
+                var normal = Vector3.Cross(
                     turn * (v[t[i + 1]] - v[t[i]]), turn * (v[t[i + 2]] - v[t[i]])).normalized;
                 if (normal.z > 0f) { normal = -normal; } // no winding is taken for granted
                 var lit = shade(normal);
-                int x0 = UnityEngine.Mathf.Max(0, UnityEngine.Mathf.FloorToInt(UnityEngine.Mathf.Min(a.x, UnityEngine.Mathf.Min(b.x, c.x))));
-                int x1 = UnityEngine.Mathf.Min(big - 1, UnityEngine.Mathf.CeilToInt(UnityEngine.Mathf.Max(a.x, UnityEngine.Mathf.Max(b.x, c.x))));
-                int y0 = UnityEngine.Mathf.Max(0, UnityEngine.Mathf.FloorToInt(UnityEngine.Mathf.Min(a.y, UnityEngine.Mathf.Min(b.y, c.y))));
-                int y1 = UnityEngine.Mathf.Min(big - 1, UnityEngine.Mathf.CeilToInt(UnityEngine.Mathf.Max(a.y, UnityEngine.Mathf.Max(b.y, c.y))));
+                int x0 = Mathf.Max(0, Mathf.FloorToInt(Mathf.Min(a.x, Mathf.Min(b.x, c.x))));
+                int x1 = Mathf.Min(big - 1, Mathf.CeilToInt(Mathf.Max(a.x, Mathf.Max(b.x, c.x))));
+                int y0 = Mathf.Max(0, Mathf.FloorToInt(Mathf.Min(a.y, Mathf.Min(b.y, c.y))));
+                int y1 = Mathf.Min(big - 1, Mathf.CeilToInt(Mathf.Max(a.y, Mathf.Max(b.y, c.y))));
                 for (int py = y0; py <= y1; py++)
                 {
                     for (int px = x0; px <= x1; px++)
@@ -1163,8 +1163,8 @@ namespace Lanvirio.Cores
                 case SkinWay.Spread:
                 case SkinWay.Creep:
                     if (material.HasProperty("_Mode")) { material.SetFloat("_Mode", 1f); } // cutout
-                    material.SetInt("_SrcBlend", (int)UnityEngine.Rendering.BlendMode.One);
-                    material.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.Zero);
+                    material.SetInt("_SrcBlend", (int)BlendMode.One);
+                    material.SetInt("_DstBlend", (int)BlendMode.Zero);
                     material.SetInt("_ZWrite", 1);
                     material.EnableKeyword("_ALPHATEST_ON");
                     material.DisableKeyword("_ALPHABLEND_ON");
@@ -1636,9 +1636,9 @@ namespace Lanvirio.Cores
         internal sealed class Shed
         {
             public string Name;
-            public System.Func<UnityEngine.Color, UnityEngine.Color> Colour; // from the core's own hue
+            public Func<Color, Color> Colour; // from the core's own hue
             public float Rate, Life, SizeMin, SizeMax, Spread;
-            public UnityEngine.Vector3 VelMin, VelMax;
+            public Vector3 VelMin, VelMax;
             public float Gravity;
             public bool Streak;
         }
