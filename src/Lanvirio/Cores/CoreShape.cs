@@ -53,6 +53,7 @@ namespace Lanvirio.Cores
         private const float DarkGlowKeep = 0.15f;
         private const float PaleGlowCut = 0.45f;
         private const float TarGlow = 0.72f;
+        private const float SmotheredGlow = 0.8f;
 
         private const float Twist = -60f;
         private const float Wide = 0.62f;
@@ -102,10 +103,8 @@ namespace Lanvirio.Cores
                 int j = i + 1;
                 lefts.Add(new[] { Ring(CapAt, CapWide, 0f, i), Ring(Half, Wide, 0f, i) });
                 rights.Add(new[] { Ring(CapAt, CapWide, 0f, j), Ring(Half, Wide, 0f, j) });
-                // Fifteen points is Slices + 1, so both must change together or the loop below
-                // runs past the arrays.
-                var l = new Vector3[15];
-                var r = new Vector3[15];
+                var l = new Vector3[Slices + 1];
+                var r = new Vector3[Slices + 1];
                 for (int k = 0; k <= Slices; k++)
                 {
                     float y = k / (float)Slices;
@@ -256,11 +255,11 @@ namespace Lanvirio.Cores
                 var middle = (Along(l, 0.5f) + Along(r, 0.5f)) * 0.5f;
                 var acrossAt = (Along(r, 0.5f) - Along(l, 0.5f)).normalized;
                 var downAt = (Along(l, 1f) + Along(r, 1f) - Along(l, 0f) - Along(r, 0f)).normalized;
-                // grain shifts each strip's UVs by up to Gap (0.2) either way around 0.5, so
+                // grain shifts each strip's UVs by up to 0.2 either way around 0.5, so
                 // neighbouring strips show different patches of stone. The seed is fixed, so the
                 // casing is the same every run. Draws come one per strip in order and then one per
                 // cap, so adding a draw moves every later offset.
-                var grain = new Vector2(0.5f + (Roll(rng) * Gap), 0.5f + (Roll(rng) * Gap));
+                var grain = new Vector2(0.5f + (Roll(rng) * 0.2f), 0.5f + (Roll(rng) * 0.2f));
                 int firstVert = v.Count;
                 var lowerAt = new float[4];
                 var crownAt = new float[4];
@@ -325,7 +324,7 @@ namespace Lanvirio.Cores
                             var aboveLeft = Vector3.Lerp(baseLeft, baseRight, lowUp);
                             var belowRight = Vector3.Lerp(topLeft, topRight, priorTopRight);
                             var aboveRight = Vector3.Lerp(topLeft, topRight, lowUpRight);
-                            var crown = (belowLeft + aboveLeft + belowRight + aboveRight) * CapWide;
+                            var crown = (belowLeft + aboveLeft + belowRight + aboveRight) / 4f;
                             if (Mathf.Abs(from - exitAt) < 0.001f)
                             {
                                 Wall(v, n, triangles, belowLeft, aboveLeft, crown);
@@ -343,7 +342,7 @@ namespace Lanvirio.Cores
                         var bottomRight = Vector3.Lerp(topLeft, topRight, crownAt[e * 2]);
                         var bottomUpLeft = Vector3.Lerp(baseLeft, baseRight, lowerAt[e * 2 + 1]);
                         var bottomUpRight = Vector3.Lerp(topLeft, topRight, crownAt[e * 2 + 1]);
-                        var bottomCrown = (bottomLeft + bottomUpLeft + bottomRight + bottomUpRight) * CapWide;
+                        var bottomCrown = (bottomLeft + bottomUpLeft + bottomRight + bottomUpRight) / 4f;
                         Quad(v, n, triangles, bottomLeft, bottomUpLeft, bottomUpRight, bottomRight, Vector3.zero);
                         // e == 1 walls the right band's inner edge and e == 0 the left band's.
                         // Each window is the band's centre mirrored across that edge, so the wall
@@ -389,7 +388,7 @@ namespace Lanvirio.Cores
             {
                 int firstVert = v.Count;
                 Quad(v, n, triangles, q[0], q[1], q[2], q[3], Vector3.zero);
-                var grain = new Vector2(0.5f + (Roll(rng) * Gap), 0.5f + (Roll(rng) * Gap));
+                var grain = new Vector2(0.5f + (Roll(rng) * 0.2f), 0.5f + (Roll(rng) * 0.2f));
                 for (int k = firstVert; k < v.Count; k++)
                 {
                     uvs.Add(grain + new Vector2(v[k].x, v[k].z) * Grain);
@@ -425,7 +424,7 @@ namespace Lanvirio.Cores
             const float depth = 1f - 0.22f;
             var aIn = a * depth;
             var bIn = b * depth;
-            var crown = (a + b + aIn + bIn) * CapWide;
+            var crown = (a + b + aIn + bIn) / 4f;
             // Doubling the wall's centre and taking away window mirrors window through that
             // centre. Quad turns the normal away from the mirrored point, which leaves it pointing
             // toward window.
@@ -451,10 +450,7 @@ namespace Lanvirio.Cores
             Vector3 a, Vector3 b, Vector3 c, Vector3 d, Vector3 inside)
         {
             Vector3 normal = Vector3.Cross(b - a, c - a).normalized;
-            // CapWide is 0.25, so the sum of the four corners times CapWide is their centre. Every
-            // quad centre in this file is taken this way, so changing CapWide reshapes far more
-            // than the cap rings.
-            bool back = Vector3.Dot(normal, ((a + b + c + d) * CapWide) - inside) < 0f;
+            bool back = Vector3.Dot(normal, ((a + b + c + d) / 4f) - inside) < 0f;
             // If the normal points toward inside, it is flipped and the winding reversed with it,
             // so the front face agrees with the normal. Quads share no vertices, so every face
             // keeps its own flat normal.
@@ -527,7 +523,7 @@ namespace Lanvirio.Cores
                     return;
                 }
                 _fxMaterial = new Material(borrowed);
-                _fxMaterial.name = "nif_core_fx";
+                _fxMaterial.name = CoreInfo.FxName;
                 _fxMaterial.SetTexture("_MainTex", Dot());
                 _fxMaterial.SetColor("_TintColor", new Color(0.5f, 0.5f, 0.5f, 0.5f));
                 if (_fxMaterial.HasProperty("_InvFade")) { _fxMaterial.SetFloat("_InvFade", 3f); }
@@ -538,7 +534,7 @@ namespace Lanvirio.Cores
             // The holder is unscaled: the effects follow the core's turn but not its size
             var holder = cage.parent;
             var scale = holder.lossyScale;
-            var fx = new GameObject("nif_core_fx");
+            var fx = new GameObject(CoreInfo.FxName);
             fx.AddComponent<CoreFx>();
             fx.layer = cage.gameObject.layer;
             fx.transform.SetParent(holder, false);
@@ -565,9 +561,9 @@ namespace Lanvirio.Cores
                 return;
             }
             // Paler tints glow less: a pure hue (Pale 0) gives 2.2 and white (Pale 1) gives 2.2 ×
-            // 0.55 = 1.21. Smothered cores take 0.8 of that, reusing CoreSize as the factor.
-            float boost = VeinGlow * (1f - (0.45f * Pale(kind.Tint)))
-                * (kind.Smothered ? CoreSize : 1f);
+            // 0.55 = 1.21. Smothered cores take 0.8 of that.
+            float boost = VeinGlow * (1f - (PaleGlowCut * Pale(kind.Tint)))
+                * (kind.Smothered ? SmotheredGlow : 1f);
             // The pulse and the four vein meshes are built once for all kinds; only this material
             // is made per kind.
             if (_veinPulse == null) { _veinPulse = Pulse(); }
@@ -920,14 +916,13 @@ namespace Lanvirio.Cores
             var fade = system.colorOverLifetime;
             fade.enabled = true;
             var gradient = new Gradient();
-            // DarkGlowKeep doubles as the fade-in point: alpha reaches 1 at 15% of life, holds
-            // until 70% and fades out. Changing it also changes the crystal's glow.
+            // Alpha reaches 1 at 15% of life, holds until 70% and fades out.
             gradient.SetKeys(
                 new[] { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) },
                 new[]
                 {
                     new GradientAlphaKey(0f, 0f),
-                    new GradientAlphaKey(1f, DarkGlowKeep),
+                    new GradientAlphaKey(1f, 0.15f),
                     new GradientAlphaKey(1f, 0.7f),
                     new GradientAlphaKey(0f, 1f),
                 });
@@ -983,7 +978,7 @@ namespace Lanvirio.Cores
             }
             Color hue = kind.IconHue ?? WelmemexCore.Looks.Full(kind.Tint);
             bool smothered = kind.Smothered;
-            float lit = smothered ? CoreSize : 1f;
+            float lit = smothered ? SmotheredGlow : 1f;
             var turn = Quaternion.Euler(-14f, 105f, 15f);
             var sun = new Vector3(-0.45f, 0.75f, -0.5f).normalized;
             // This is pixels per mesh unit. An unturned point at height CapAt lands 0.86 × 122.83
@@ -1187,9 +1182,9 @@ namespace Lanvirio.Cores
             }
             var inside = WelmemexCore.Looks.Part(
                 crystal, "nif_core_" + name, crystal.gameObject.layer, wrappered, new[] { material });
-            // Each layer sits just outside the crystal and outside every lower order, reusing
-            // VeinProud as the step. For example, order 2 gives 1.035.
-            inside.transform.localScale = Vector3.one * (1.015f + (VeinProud * order));
+            // Each layer sits just outside the crystal and outside every lower order, a hundredth
+            // further for each step. For example, order 2 gives 1.035.
+            inside.transform.localScale = Vector3.one * (1.015f + (0.01f * order));
             var insideRenderer = inside.GetComponent<MeshRenderer>();
             insideRenderer.shadowCastingMode = ShadowCastingMode.Off;
             insideRenderer.receiveShadows = false;
