@@ -71,7 +71,7 @@ internal sealed class CoreKind
       Tier = CoreTier.L5, Prefab = "EitrCore", Key = "eitr", Base = "BlackCore",
       Needs = [ new CoreNeed(1, "core", ["BlackCore"]), new CoreNeed(10, "eitr", ["Eitr"]) ],
       Creature = "enemy_gjall", Colour = new Color(0.58f, 0.34f, 1f), Mood = CoreMood.Surge,
-      Skins = [ new CoreShape.Skin { Name = "smoke", Picture = SkinPicture.Clouds, EitrGlow = 1.9f, Way = SkinWay.Gather, DriftAcross = 0.04f, DriftDown = 0.065f, Most = 0.9f, Size = 0.8f } ],
+      Skins = [ new CoreShape.Skin { Name = "smoke", Picture = SkinPicture.Clouds, EitrGlow = CoreShape.SmokeGlow, Way = SkinWay.Gather, DriftAcross = 0.04f, DriftDown = 0.065f, Most = 0.9f, Size = 0.8f } ],
       IconHue = new Color(0.78f, 0.22f, 1f),
       Sheds = [
         new CoreShape.Shed { Name = "mist", Colour = hue => CoreShape.With(hue, 0.16f), Rate = 4f, Life = 3f, SizeMin = 0.1f, SizeMax = 0.18f, Spread = 1.3f, VelMin = new Vector3(-0.04f, -0.02f, -0.04f), VelMax = new Vector3(0.04f, 0.03f, 0.04f) },
@@ -87,9 +87,9 @@ internal sealed class CoreKind
       Skins = [
         new CoreShape.Skin { Name = "hot", Picture = SkinPicture.Streams, Light = new Color(1f, 0.85f, 0.35f) * 2.6f, Way = SkinWay.Even, DriftAcross = 0.006f, DriftDown = 0.12f, Most = 0.8f, Size = 0.8f, Together = true, Meander = 0.10f, Channel = 0.35f },
         new CoreShape.Skin { Name = "cool", Picture = SkinPicture.Streams2, Light = new Color(0.6f, 0.07f, 0f) * 1.1f, Way = SkinWay.Even, DriftAcross = -0.008f, DriftDown = 0.075f, Most = 0.7f, Size = 1.05f, Order = 1, Together = true, Meander = 0.13f, Channel = 0.30f, Bend = 2f },
-        new CoreShape.Skin { Name = "rim", Picture = SkinPicture.Rim, Light = new Color(0.55f, 0.05f, 0f) * 0.9f, Way = SkinWay.Even, DriftAcross = 0.004f, DriftDown = 0.05f, Most = 0.85f, Size = 0.9f, Order = 2, Together = true, Meander = 0.08f, Channel = 0.30f, Bend = 4f },
+        new CoreShape.Skin { Name = "rim", Picture = SkinPicture.Rim, Light = new Color(0.55f, 0.05f, 0f) * 0.9f, Way = SkinWay.Even, DriftAcross = CoreShape.LavaAcross, DriftDown = CoreShape.LavaDown, Most = 0.85f, Size = 0.9f, Order = 2, Together = true, Meander = 0.08f, Channel = 0.30f, Bend = 4f },
         // The rafts of shifting loose plates that ride the dark stream.
-        new CoreShape.Skin { Name = "rafts", Picture = SkinPicture.Plates, Body = new Color(0.05f, 0.02f, 0.01f), Way = SkinWay.Shift, DriftAcross = 0.004f, DriftDown = 0.05f, Most = 1f, Size = 0.9f, Order = 3, Together = true, Meander = 0.08f, Channel = 0.30f, Bend = 4f }
+        new CoreShape.Skin { Name = "rafts", Picture = SkinPicture.Plates, Body = new Color(0.05f, 0.02f, 0.01f), Way = SkinWay.Shift, DriftAcross = CoreShape.LavaAcross, DriftDown = CoreShape.LavaDown, Most = 1f, Size = 0.9f, Order = 3, Together = true, Meander = 0.08f, Channel = 0.30f, Bend = 4f }
       ],
       Sheds = [
         new CoreShape.Shed { Name = "embers", Colour = hue => CoreShape.With(hue, 1f), Rate = 6f, Life = 2f, SizeMin = 0.012f, SizeMax = 0.025f, Spread = 1f, VelMin = new Vector3(-0.06f, 0.15f, -0.06f), VelMax = new Vector3(0.06f, 0.35f, 0.06f) },

@@ -34,7 +34,7 @@ internal class CoreVeins : MonoBehaviour
     _block = new MaterialPropertyBlock();
     // The first wait can be short, and it differs per vein.
     _wait = Random.Range(0.3f, WaitMost);
-    Place(0f, 0f);
+    Place(0f, CoreShape.VeinIdle);
   }
 
   private void Update()
@@ -71,7 +71,7 @@ internal class CoreVeins : MonoBehaviour
     {
       _running = false;
       _wait = Random.Range(WaitLeast, WaitMost);
-      Place(0f, 0f);
+      Place(0f, CoreShape.VeinIdle);
       return;
     }
     float k = _gone / _far;
