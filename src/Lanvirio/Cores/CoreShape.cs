@@ -218,18 +218,18 @@ namespace Lanvirio.Cores
                 int last = l.Length - 1;
                 // Only body strips have more than two points. On the slopes the islands stay 0 to
                 // 1, so both bands run the full length.
-                bool keel = last > 1;
-                // The strip's left edge lies on corner valley and its right edge on valley + 1.
+                bool bodyStrip = last > 1;
+                // The strip's left edge lies on its own corner and its right edge on the next one.
                 // Their parities differ, so Reach gives one island running from the start and the
                 // other running to the end.
-                int valley = j / 3;
+                int corner = j / 3;
                 float exitAt = End(l, r);
                 var islandFrom = new float[2];
                 var islandTo = new float[] { 1f, 1f };
-                if (keel)
+                if (bodyStrip)
                 {
-                    Reach(exitAt, valley, out islandFrom[0], out islandTo[0]);
-                    Reach(exitAt, (valley + 1) % 4, out islandFrom[1], out islandTo[1]);
+                    Reach(exitAt, corner, out islandFrom[0], out islandTo[0]);
+                    Reach(exitAt, (corner + 1) % 4, out islandFrom[1], out islandTo[1]);
                 }
                 // The cuts: the strip ends, the gates, the slice lines and the island ends
                 var fractions = new List<float> { 0f, exitAt, 1f - exitAt, 1f };
@@ -288,10 +288,10 @@ namespace Lanvirio.Cores
                         // Slope strips are flat, so the band is lift over the width. Body strips
                         // use HalfBand with Girth instead: lift * Girth is about 0.204, which
                         // across a width of 0.5 with no skew comes to 0.41 of the width.
-                        float half = keel
+                        float half = bodyStrip
                             ? HalfBand(l, r, f, 0f, lift * Girth)
                             : lift / (b - a).magnitude;
-                        float top = keel ? HalfBand(l, r, f, 1f, lift * Girth) : half;
+                        float top = bodyStrip ? HalfBand(l, r, f, 1f, lift * Girth) : half;
                         at[0] = 0f;
                         // Each band is at most 0.42 of the width, so at least 0.16 stays open
                         // between the left band (0 to at[1]) and the right band (at[2] to 1).
@@ -403,8 +403,8 @@ namespace Lanvirio.Cores
         // A band's half width as a fraction of the strip's width at s, widened where the strip runs skew
         private static float HalfBand(Vector3[] l, Vector3[] r, float s, float t, float half)
         {
-            var dent = Along(l, s);
-            var span = Along(r, s) - dent;
+            var left = Along(l, s);
+            var span = Along(r, s) - left;
             var across = Vector3.Lerp(Along(l, s + 0.03f), Along(r, s + 0.03f), t)
                 - Vector3.Lerp(Along(l, s - 0.03f), Along(r, s - 0.03f), t);
             // skew is the sine of the angle between the strip's run and its cross line, sampled
@@ -482,7 +482,6 @@ namespace Lanvirio.Cores
         public static void Effects(
             GameObject prefab, CoreKind kind)
         {
-            string name = kind.Prefab;
             Transform crystal = null;
             Transform cage = null;
             foreach (var t in prefab.GetComponentsInChildren<Transform>(true))
@@ -519,7 +518,7 @@ namespace Lanvirio.Cores
                 if (borrowed == null)
                 {
                     CoresPlugin.Log.LogWarning(
-                        name + ": no particle material to borrow; this core has no particle effects");
+                        kind.Prefab + ": no particle material to borrow; this core has no particle effects");
                     return;
                 }
                 _fxMaterial = new Material(borrowed);
@@ -545,11 +544,11 @@ namespace Lanvirio.Cores
                 1f / scale.x, 1f / scale.y, 1f / scale.z);
             // This is the casing's world radius times 0.6, using the x axes only. For example, a
             // casing scale of 0.5 under a world scale of 2 gives 0.6.
-            float local = cage.localScale.x * scale.x * 0.6f;
-            Color torch = WelmemexCore.Looks.Full(kind.Tint);
+            float radius = cage.localScale.x * scale.x * 0.6f;
+            Color hue = WelmemexCore.Looks.Full(kind.Tint);
             foreach (var shed in kind.Sheds)
             {
-                Fx(fx, shed, torch, local);
+                Fx(fx, shed, hue, radius);
             }
         }
 
@@ -594,11 +593,11 @@ namespace Lanvirio.Cores
                 part.transform.localPosition = cage.localPosition;
                 part.transform.localRotation = cage.localRotation;
                 part.transform.localScale = cage.localScale;
-                var insideRenderer = part.GetComponent<MeshRenderer>();
-                insideRenderer.shadowCastingMode = ShadowCastingMode.Off;
-                insideRenderer.receiveShadows = false;
-                var wrap = part.AddComponent<CoreVeins>();
-                wrap.Length = _veinLengths[i];
+                var veinRenderer = part.GetComponent<MeshRenderer>();
+                veinRenderer.shadowCastingMode = ShadowCastingMode.Off;
+                veinRenderer.receiveShadows = false;
+                var vein = part.AddComponent<CoreVeins>();
+                vein.Length = _veinLengths[i];
             }
         }
 
@@ -869,50 +868,39 @@ namespace Lanvirio.Cores
         // One particle emitter under the effects holder
         private static void Fx(GameObject holder, Shed shed, Color hue, float radius)
         {
-            string name = shed.Name;
-            Color colour = shed.Colour(hue);
-            float rate = shed.Rate;
-            float life = shed.Life;
-            float sizeMin = shed.SizeMin;
-            float sizeMax = shed.SizeMax;
-            float spread = radius * shed.Spread;
-            Vector3 velMin = shed.VelMin;
-            Vector3 velMax = shed.VelMax;
-            float gravity = shed.Gravity;
-            bool streak = shed.Streak;
-            var emitter = new GameObject("nif_core_fx_" + name);
+            var emitter = new GameObject("nif_core_fx_" + shed.Name);
             emitter.layer = holder.layer;
             emitter.transform.SetParent(holder.transform, false);
             var system = emitter.AddComponent<ParticleSystem>();
             var main = system.main;
             main.loop = true;
             main.playOnAwake = true;
-            main.startLifetime = life;
+            main.startLifetime = shed.Life;
             // With no start speed, motion comes only from the world-space velocity ranges below,
             // so the direction does not turn with the core.
             main.startSpeed = 0f;
-            main.startSize = new ParticleSystem.MinMaxCurve(sizeMin, sizeMax);
-            main.startColor = colour;
-            main.gravityModifier = gravity;
+            main.startSize = new ParticleSystem.MinMaxCurve(shed.SizeMin, shed.SizeMax);
+            main.startColor = shed.Colour(hue);
+            main.gravityModifier = shed.Gravity;
             // World simulation leaves emitted particles behind when the item moves.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
             main.scalingMode = ParticleSystemScalingMode.Local;
             // This is the steady count plus slack. For example, a rate of 6 and a life of 2.5 give
             // 15 + 4 = 19.
-            main.maxParticles = Mathf.CeilToInt(rate * life) + 4;
+            main.maxParticles = Mathf.CeilToInt(shed.Rate * shed.Life) + 4;
             var emission = system.emission;
             emission.enabled = true;
-            emission.rateOverTime = rate;
+            emission.rateOverTime = shed.Rate;
             var shape = system.shape;
             shape.enabled = true;
             shape.shapeType = ParticleSystemShapeType.Sphere;
-            shape.radius = spread;
+            shape.radius = radius * shed.Spread;
             var velocity = system.velocityOverLifetime;
             velocity.enabled = true;
             velocity.space = ParticleSystemSimulationSpace.World;
-            velocity.x = new ParticleSystem.MinMaxCurve(velMin.x, velMax.x);
-            velocity.y = new ParticleSystem.MinMaxCurve(velMin.y, velMax.y);
-            velocity.z = new ParticleSystem.MinMaxCurve(velMin.z, velMax.z);
+            velocity.x = new ParticleSystem.MinMaxCurve(shed.VelMin.x, shed.VelMax.x);
+            velocity.y = new ParticleSystem.MinMaxCurve(shed.VelMin.y, shed.VelMax.y);
+            velocity.z = new ParticleSystem.MinMaxCurve(shed.VelMin.z, shed.VelMax.z);
             var fade = system.colorOverLifetime;
             fade.enabled = true;
             var gradient = new Gradient();
@@ -931,7 +919,7 @@ namespace Lanvirio.Cores
             renderer.sharedMaterial = _fxMaterial;
             renderer.shadowCastingMode = ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            if (streak)
+            if (shed.Streak)
             {
                 renderer.renderMode = ParticleSystemRenderMode.Stretch;
                 renderer.velocityScale = 0.12f;
@@ -977,8 +965,7 @@ namespace Lanvirio.Cores
                 depth[k] = float.MaxValue;
             }
             Color hue = kind.IconHue ?? WelmemexCore.Looks.Full(kind.Tint);
-            bool smothered = kind.Smothered;
-            float lit = smothered ? SmotheredGlow : 1f;
+            float lit = kind.Smothered ? SmotheredGlow : 1f;
             var turn = Quaternion.Euler(-14f, 105f, 15f);
             var sun = new Vector3(-0.45f, 0.75f, -0.5f).normalized;
             // This is pixels per mesh unit. An unturned point at height CapAt lands 0.86 × 122.83
@@ -1026,7 +1013,7 @@ namespace Lanvirio.Cores
                         new Vector2(col + 0.5f, row + 0.5f), new Vector2(32f, 32f)) / 32f;
                     // The halo falls off with the square of the distance. Halfway out it is 0.25 ×
                     // 0.55 ≈ 0.14, and beyond the inscribed circle it is 0.
-                    float halo = Mathf.Pow(Mathf.Clamp01(1f - far), 2f) * (smothered ? 0.3f : 0.55f);
+                    float halo = Mathf.Pow(Mathf.Clamp01(1f - far), 2f) * (kind.Smothered ? 0.3f : 0.55f);
                     var glow = hue;
                     glow.a = halo;
                     var mixed = Color.Lerp(glow, body, cover);
@@ -1099,16 +1086,7 @@ namespace Lanvirio.Cores
         // One inner layer: a copy of the crystal mesh, its UVs warped, showing one picture
         private static void Inside(Transform crystal, Skin skin)
         {
-            string name = skin.Name;
-            Color under = skin.Body;
-            Color purple = skin.EitrGlow > 0f ? RefinedEitr() * skin.EitrGlow : skin.Light;
-            SkinWay shows = skin.Way;
-            int order = skin.Order;
-            float size = skin.Size;
-            float drift = skin.Wander;
-            float kept = skin.Meander;
-            float lets = skin.Channel;
-            float bends = skin.Bend;
+            Color glow = skin.EitrGlow > 0f ? RefinedEitr() * skin.EitrGlow : skin.Light;
             var filter = crystal.GetComponent<MeshFilter>();
             var renderer = crystal.GetComponent<MeshRenderer>();
             if (filter == null || filter.sharedMesh == null || renderer == null
@@ -1117,33 +1095,33 @@ namespace Lanvirio.Cores
                 return;
             }
             var source = filter.sharedMesh;
-            var d = source.vertices;
-            var warp = new List<Vector2>(d.Length);
-            foreach (var p in d)
+            var vertices = source.vertices;
+            var warp = new List<Vector2>(vertices.Length);
+            foreach (var p in vertices)
             {
                 float across = p.x + (p.z * 0.56f);
                 float down = p.y + (p.z * 0.37f);
                 warp.Add(new Vector2(
-                    across + (kept * Mathf.Sin((down * 4.2f) + bends)),
-                    (down + (drift * Mathf.Sin((across * 4.5f) + 0.8f)))
-                        * (1f - (lets * Mathf.Max(0f, Mathf.Cos(across * 2.2f))))) * size);
+                    across + (skin.Meander * Mathf.Sin((down * 4.2f) + skin.Bend)),
+                    (down + (skin.Wander * Mathf.Sin((across * 4.5f) + 0.8f)))
+                        * (1f - (skin.Channel * Mathf.Max(0f, Mathf.Cos(across * 2.2f))))) * skin.Size);
             }
             // Each layer copies the vertices of the crystal's shared mesh with its own UVs, so
             // this makes a new mesh for every skin of every prefab.
-            var wrappered = new Mesh();
-            wrappered.name = "nif_core_" + name;
-            wrappered.vertices = d;
-            wrappered.normals = source.normals;
-            wrappered.triangles = source.triangles;
-            wrappered.SetUVs(0, warp);
-            wrappered.RecalculateBounds();
+            var mesh = new Mesh();
+            mesh.name = "nif_core_" + skin.Name;
+            mesh.vertices = vertices;
+            mesh.normals = source.normals;
+            mesh.triangles = source.triangles;
+            mesh.SetUVs(0, warp);
+            mesh.RecalculateBounds();
             var picture = Picture(skin.Picture);
             // A black light leaves emission off entirely.
-            bool lights = purple.maxColorComponent > 0.001f;
+            bool lights = glow.maxColorComponent > 0.001f;
             var material = new Material(renderer.sharedMaterial);
             WelmemexCore.Looks.StripTextures(material);
-            material.name = "nif_core_" + name;
-            var body = under;
+            material.name = "nif_core_" + skin.Name;
+            var body = skin.Body;
             body.a = 0f;
             if (material.HasProperty("_Color")) { material.SetColor("_Color", body); }
             if (material.HasProperty("_Glossiness")) { material.SetFloat("_Glossiness", 0f); }
@@ -1151,8 +1129,8 @@ namespace Lanvirio.Cores
             material.SetTexture("_MainTex", picture);
             // Layers with a higher order draw later.
             WelmemexCore.Looks.Fade(
-                material, (int)RenderQueue.Transparent + order);
-            switch (shows)
+                material, (int)RenderQueue.Transparent + skin.Order);
+            switch (skin.Way)
             {
                 case SkinWay.Shift:
                 case SkinWay.Spread:
@@ -1166,11 +1144,11 @@ namespace Lanvirio.Cores
                     material.SetOverrideTag("RenderType", "TransparentCutout");
                     material.SetFloat("_Cutoff", 1f);
                     // Cutout ways move to the AlphaTest queue but keep their order step.
-                    material.renderQueue = (int)RenderQueue.AlphaTest + order;
+                    material.renderQueue = (int)RenderQueue.AlphaTest + skin.Order;
                     break;
             }
-            purple.a = 1f;
-            material.SetColor("_EmissionColor", lights ? purple : Color.black);
+            glow.a = 1f;
+            material.SetColor("_EmissionColor", lights ? glow : Color.black);
             material.SetTexture("_EmissionMap", lights ? picture : null);
             if (lights)
             {
@@ -1181,23 +1159,23 @@ namespace Lanvirio.Cores
                 material.DisableKeyword("_EMISSION");
             }
             var inside = WelmemexCore.Looks.Part(
-                crystal, "nif_core_" + name, crystal.gameObject.layer, wrappered, new[] { material });
+                crystal, "nif_core_" + skin.Name, crystal.gameObject.layer, mesh, new[] { material });
             // Each layer sits just outside the crystal and outside every lower order, a hundredth
             // further for each step. For example, order 2 gives 1.035.
-            inside.transform.localScale = Vector3.one * (1.015f + (0.01f * order));
+            inside.transform.localScale = Vector3.one * (1.015f + (0.01f * skin.Order));
             var insideRenderer = inside.GetComponent<MeshRenderer>();
             insideRenderer.shadowCastingMode = ShadowCastingMode.Off;
             insideRenderer.receiveShadows = false;
-            var wrap = inside.AddComponent<CoreInside>();
-            wrap.Way = shows;
-            wrap.Body = body;
-            wrap.Most = skin.Most;
-            wrap.DriftAcross = skin.DriftAcross;
-            wrap.DriftDown = skin.DriftDown;
-            wrap.Together = skin.Together;
-            wrap.Light = lights ? purple : Color.black;
-            wrap.Round = skin.Round;
-            wrap.Swing = skin.Swing;
+            var drawing = inside.AddComponent<CoreInside>();
+            drawing.Way = skin.Way;
+            drawing.Body = body;
+            drawing.Most = skin.Most;
+            drawing.DriftAcross = skin.DriftAcross;
+            drawing.DriftDown = skin.DriftDown;
+            drawing.Together = skin.Together;
+            drawing.Light = lights ? glow : Color.black;
+            drawing.Round = skin.Round;
+            drawing.Swing = skin.Swing;
         }
 
         private static Texture2D Picture(SkinPicture kind)
@@ -1260,11 +1238,11 @@ namespace Lanvirio.Cores
                                     + (0.3f * Cloud(u, v, 14, 61f))
                                     + (0.2f * Cloud(u, v, 28, 97f));
                                 // The ridge is 1 where weave is 0.5. For example, a weave of 0.45
-                                // gives 0.9, and core is then about 0.53.
+                                // gives 0.9, and line is then about 0.53.
                                 var ridge = 1f - Mathf.Abs((weave * 2f) - 1f);
-                                float core = Mathf.InverseLerp(0.8f, 0.99f, ridge);
-                                var door = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, Cloud(u, v, 3, 131f)));
-                                alpha = core * (0.35f + (0.65f * door));
+                                float line = Mathf.InverseLerp(0.8f, 0.99f, ridge);
+                                var patches = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, Cloud(u, v, 3, 131f)));
+                                alpha = line * (0.35f + (0.65f * patches));
                                 break;
                             }
                         case SkinPicture.Dots:
@@ -1288,20 +1266,20 @@ namespace Lanvirio.Cores
                                     + (0.3f * Cloud(u, v, 6, 47f))
                                     + (0.15f * Cloud(u, v, 12, 83f));
                                 var ridge = 1f - Mathf.Abs((weave * 2f) - 1f);
-                                float road = Mathf.InverseLerp(0.88f, 0.995f, ridge);
-                                var gate = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, Cloud(u, v, 2, 181f)));
-                                alpha = road * (0.45f + (0.55f * gate));
+                                float line = Mathf.InverseLerp(0.88f, 0.995f, ridge);
+                                var patches = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.3f, 0.7f, Cloud(u, v, 2, 181f)));
+                                alpha = line * (0.45f + (0.55f * patches));
                                 break;
                             }
                         case SkinPicture.Streams:
                         case SkinPicture.Streams2:
                             {
                                 // The same kind of runs either way, each with its own seeds and threshold
-                                var twice = kind == SkinPicture.Streams;
-                                var weave = (0.6f * Cloud(u, v, 7, 2, twice ? 223f : 331f))
-                                    + (0.4f * Cloud(u, v, 13, 3, twice ? 271f : 373f));
+                                var first = kind == SkinPicture.Streams;
+                                var weave = (0.6f * Cloud(u, v, 7, 2, first ? 223f : 331f))
+                                    + (0.4f * Cloud(u, v, 13, 3, first ? 271f : 373f));
                                 alpha = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(
-                                    twice ? 0.5f : 0.45f, twice ? 0.72f : 0.7f, weave));
+                                    first ? 0.5f : 0.45f, first ? 0.72f : 0.7f, weave));
                                 break;
                             }
                         case SkinPicture.Plates:
@@ -1428,14 +1406,14 @@ namespace Lanvirio.Cores
             fy = fy * fy * (3f - (2f * fy));
             // x and y are never negative for u and v from 0 up, and x + 1 wraps the last cell onto
             // the first.
-            float a = Lot(x % across, y % down, seed);
-            float b = Lot((x + 1) % across, y % down, seed);
-            float c = Lot(x % across, (y + 1) % down, seed);
-            float d = Lot((x + 1) % across, (y + 1) % down, seed);
+            float a = Hash(x % across, y % down, seed);
+            float b = Hash((x + 1) % across, y % down, seed);
+            float c = Hash(x % across, (y + 1) % down, seed);
+            float d = Hash((x + 1) % across, (y + 1) % down, seed);
             return Mathf.Lerp(Mathf.Lerp(a, b, fx), Mathf.Lerp(c, d, fx), fy);
         }
 
-        private static float Lot(int x, int y, float seed)
+        private static float Hash(int x, int y, float seed)
         {
             // This is a hash of the cell: the fraction of a large multiple of a sine, which lies
             // in [0, 1).
@@ -1502,11 +1480,10 @@ namespace Lanvirio.Cores
             }
             if (glow.HasProperty("_EmissionColor"))
             {
-                float darken = kind.Darken;
                 // A darker kind glows more strongly. For a pure hue, a darken of 1 gives 2, and a
                 // darken of 0.5 gives 2 × 0.90 / 0.5 ≈ 3.6.
                 float strength = CrystalGlow * (1f - (PaleGlowCut * Pale(kind.Tint)))
-                    * Mathf.Pow(darken, DarkGlowKeep) / Mathf.Max(0.001f, darken);
+                    * Mathf.Pow(kind.Darken, DarkGlowKeep) / Mathf.Max(0.001f, kind.Darken);
                 if (kind.Smothered)
                 {
                     strength *= TarGlow;
