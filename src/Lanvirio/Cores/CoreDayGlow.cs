@@ -70,10 +70,10 @@ internal class CoreDayGlow : MonoBehaviour
       if (EnvMan.instance != null)
       {
         // 0.5 is noon, 0 and 1 both midnight.
-        float todd = Mathf.Abs(EnvMan.instance.GetDayFraction() - 0.5f);
+        float fromNoon = Mathf.Abs(EnvMan.instance.GetDayFraction() - 0.5f);
         // This is 1 from 0.30 to 0.70 of the day and 0 before 0.23 and after 0.77, eased in
         // between.
-        float k = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(DuskStarts, DuskEnds, todd));
+        float k = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(DuskStarts, DuskEnds, fromNoon));
         // By day the glow drops toward a floor set from the bar's own colour,
         // but never below the configured day glow.
           float bar = Mathf.Max(0.001f, _full.maxColorComponent);

@@ -26,8 +26,8 @@ internal class CoreInside : MonoBehaviour
   /// <summary>Takes its phase and glow from the crystal it sits on, so the drawings of one
   /// crystal agree.</summary>
   public bool Together;
-  private UnityEngine.Renderer _parent;
-  private MaterialPropertyBlock _theirs;
+  private Renderer _parent;
+  private MaterialPropertyBlock _parentBlock;
   public float Most = 1f;
   public float Round = 13f;
   /// <summary>The glow of a drawing a light shows through.</summary>
@@ -35,7 +35,7 @@ internal class CoreInside : MonoBehaviour
   // Where in its cycle this one runs, so two drawings of one body do not move together.
   public float Swing;
 
-  private UnityEngine.Renderer _renderer;
+  private Renderer _renderer;
   private MaterialPropertyBlock _block;
   private float _phase;
   private float _parentFull;
@@ -49,8 +49,8 @@ internal class CoreInside : MonoBehaviour
     _renderer = GetComponent<Renderer>();
     _block = new MaterialPropertyBlock();
     // Night and paired drawings take their phase from the crystal they sit on.
-    Object b = (Way == SkinWay.Night || Together) && transform.parent != null ? (Object)transform.parent.gameObject : this;
-    _phase = Mathf.Abs(b.GetInstanceID() % 1000) * 0.37f;
+    Object source = (Way == SkinWay.Night || Together) && transform.parent != null ? transform.parent.gameObject : this;
+    _phase = Mathf.Abs(source.GetInstanceID() % 1000) * 0.37f;
   }
 
   private void Update()
@@ -77,8 +77,8 @@ internal class CoreInside : MonoBehaviour
     float t = (_far ? _since : Time.time) + _phase;
     // Night drawings bob a little on top of their drift.
     float swing = Way == SkinWay.Night && transform.parent != null ? 0.025f * Mathf.Sin(t * 0.6f) : 0f;
-    // A manoeuvre of -1 means there is no cutoff to write.
-    float shine = 1f, manoeuvre = -1f;
+    // A cutoff of -1 means there is no cutoff to write.
+    float shine = 1f, cutoff = -1f;
     switch (Way)
     {
       case SkinWay.Creep:
@@ -87,7 +87,7 @@ internal class CoreInside : MonoBehaviour
         // The drawing fills over 88% of the round and empties over the last 12%, which is 11.44 s
         // and 1.56 s of the default 13.
         float filled = t1 < 0.88f ? Mathf.Lerp(0.12f, 1f, t1 / 0.88f) : Mathf.Lerp(1f, 0.12f, (t1 - 0.88f) / 0.12f);
-        manoeuvre = Mathf.Lerp(CutBare, CutFull, Mathf.InverseLerp(0.12f, 1f, filled));
+        cutoff = Mathf.Lerp(CutBare, CutFull, Mathf.InverseLerp(0.12f, 1f, filled));
         break;
       case SkinWay.Spread:
         // Opens, holds, closes, and rests.
@@ -95,11 +95,11 @@ internal class CoreInside : MonoBehaviour
         // The drawing opens for 45% of the round, holds for 15%, closes over 30% and rests for
         // 10%.
         float stance = w < 0.45f ? w / 0.45f : w < 0.6f ? 1f : w < 0.9f ? 1f - (w - 0.6f) / 0.3f : 0f;
-        manoeuvre = Mathf.Lerp(CutBare, CutSpread, Mathf.SmoothStep(0f, 1f, stance));
+        cutoff = Mathf.Lerp(CutBare, CutSpread, Mathf.SmoothStep(0f, 1f, stance));
         break;
       case SkinWay.Shift:
         // Only moves.
-        manoeuvre = 0.5f + 0.24f * Mathf.Sin(t * 0.5f + Swing);
+        cutoff = 0.5f + 0.24f * Mathf.Sin(t * 0.5f + Swing);
         break;
       case SkinWay.Night:
         // Shows at the crystal's night, and not while far or held still.
@@ -120,25 +120,25 @@ internal class CoreInside : MonoBehaviour
     _renderer.GetPropertyBlock(_block);
     _block.SetColor(Colour, colour);
     // Only written where the way sets a cutoff.
-    if (manoeuvre >= 0f) _block.SetFloat(Cut, manoeuvre);
+    if (cutoff >= 0f) _block.SetFloat(Cut, cutoff);
     if (Together && Light.maxColorComponent > 0f)
     {
       if (_parent == null && transform.parent != null)
       {
-        _parent = transform.parent.GetComponent<UnityEngine.Renderer>();
+        _parent = transform.parent.GetComponent<Renderer>();
         // The bar's full glow is read straight off its material.
         if (_parent != null && _parent.sharedMaterial != null) _parentFull = _parent.sharedMaterial.GetColor(Glow).maxColorComponent;
       }
       if (_parent != null && _parentFull > 0f)
       {
         // Scaled with the bar's current glow, so both dim together.
-        if (_theirs == null) _theirs = new MaterialPropertyBlock();
-        _parent.GetPropertyBlock(_theirs);
+        if (_parentBlock == null) _parentBlock = new MaterialPropertyBlock();
+        _parent.GetPropertyBlock(_parentBlock);
         // The bar's current glow over its full glow tracks how far the bar is dimmed. A bar
         // written at 1.4 of a full 2.8 halves this drawing's Light too. Nothing is written until
         // the bar's block holds a glow.
-        float theirs = _theirs.GetColor(Glow).maxColorComponent;
-        if (theirs > 0f) _block.SetColor(Glow, Light * (theirs / _parentFull));
+        float parentGlow = _parentBlock.GetColor(Glow).maxColorComponent;
+        if (parentGlow > 0f) _block.SetColor(Glow, Light * (parentGlow / _parentFull));
       }
     }
     _block.SetVector(Placing, new Vector4(1f, 1f, t * DriftAcross, t * DriftDown + swing));

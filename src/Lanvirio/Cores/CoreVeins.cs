@@ -22,7 +22,7 @@ internal class CoreVeins : MonoBehaviour
   private bool _show;
   private float _from;
   private float _way;
-  private float _far;
+  private float _span;
   private float _gone;
   private float _speed;
   private float _bright;
@@ -61,20 +61,20 @@ internal class CoreVeins : MonoBehaviour
       _from = Random.Range(0f, Length);
       _way = Random.value < 0.5f ? -1f : 1f;
       // A sweep is never shorter than 0.3, and it is at most 0.4 when Length is below that.
-      _far = Random.Range(0.3f, Mathf.Max(0.4f, Length));
+      _span = Random.Range(0.3f, Mathf.Max(0.4f, Length));
       _speed = Speed * Random.Range(0.5f, 1.7f);
       _bright = Random.Range(0.45f, 1f);
       _gone = 0f;
     }
     _gone += _speed * Time.deltaTime;
-    if (_gone >= _far)
+    if (_gone >= _span)
     {
       _running = false;
       _wait = Random.Range(WaitLeast, WaitMost);
       Place(0f, CoreShape.VeinIdle);
       return;
     }
-    float k = _gone / _far;
+    float k = _gone / _span;
     // The sweep fades in over the first 15% of the run and out over the last 30%; at 85% it is at
     // half.
     float fade = Mathf.Min(Mathf.InverseLerp(0f, 0.15f, k), Mathf.InverseLerp(1f, 0.7f, k));
