@@ -324,14 +324,14 @@ namespace Lanvirio.Cores
                             var aboveLeft = Vector3.Lerp(baseLeft, baseRight, lowUp);
                             var belowRight = Vector3.Lerp(topLeft, topRight, priorTopRight);
                             var aboveRight = Vector3.Lerp(topLeft, topRight, lowUpRight);
-                            var crown = (belowLeft + aboveLeft + belowRight + aboveRight) / 4f;
+                            var centre = (belowLeft + aboveLeft + belowRight + aboveRight) / 4f;
                             if (Mathf.Abs(from - exitAt) < 0.001f)
                             {
-                                Wall(v, n, triangles, belowLeft, aboveLeft, crown);
+                                Wall(v, n, triangles, belowLeft, aboveLeft, centre);
                             }
                             if (Mathf.Abs(to - (1f - exitAt)) < 0.001f)
                             {
-                                Wall(v, n, triangles, belowRight, aboveRight, crown);
+                                Wall(v, n, triangles, belowRight, aboveRight, centre);
                             }
                         }
                         if (e == 2)
@@ -342,7 +342,7 @@ namespace Lanvirio.Cores
                         var bottomRight = Vector3.Lerp(topLeft, topRight, crownAt[e * 2]);
                         var bottomUpLeft = Vector3.Lerp(baseLeft, baseRight, lowerAt[e * 2 + 1]);
                         var bottomUpRight = Vector3.Lerp(topLeft, topRight, crownAt[e * 2 + 1]);
-                        var bottomCrown = (bottomLeft + bottomUpLeft + bottomRight + bottomUpRight) / 4f;
+                        var bandCentre = (bottomLeft + bottomUpLeft + bottomRight + bottomUpRight) / 4f;
                         Quad(v, n, triangles, bottomLeft, bottomUpLeft, bottomUpRight, bottomRight, Vector3.zero);
                         // e == 1 walls the right band's inner edge and e == 0 the left band's.
                         // Each window is the band's centre mirrored across that edge, so the wall
@@ -350,23 +350,23 @@ namespace Lanvirio.Cores
                         if (e == 1)
                         {
                             Wall(v, n, triangles, bottomLeft, bottomRight,
-                                bottomLeft + bottomRight - bottomCrown);
+                                bottomLeft + bottomRight - bandCentre);
                         }
                         if (e == 0)
                         {
                             Wall(v, n, triangles, bottomUpLeft, bottomUpRight,
-                                bottomUpLeft + bottomUpRight - bottomCrown);
+                                bottomUpLeft + bottomUpRight - bandCentre);
                         }
                         // And at the island's own ends, where they stand clear of the gates
                         if (Mathf.Abs(from - islandFrom[e]) < 0.001f && islandFrom[e] > exitAt + 0.001f)
                         {
                             Wall(v, n, triangles, bottomLeft, bottomUpLeft,
-                                bottomLeft + bottomUpLeft - bottomCrown);
+                                bottomLeft + bottomUpLeft - bandCentre);
                         }
                         if (Mathf.Abs(to - islandTo[e]) < 0.001f && islandTo[e] < 1f - exitAt - 0.001f)
                         {
                             Wall(v, n, triangles, bottomRight, bottomUpRight,
-                                bottomRight + bottomUpRight - bottomCrown);
+                                bottomRight + bottomUpRight - bandCentre);
                         }
                         // For e = 0 this is the left band's inner edge, and for e = 1 it is 1, the
                         // strip's right side.
@@ -424,11 +424,11 @@ namespace Lanvirio.Cores
             const float depth = 1f - 0.22f;
             var aIn = a * depth;
             var bIn = b * depth;
-            var crown = (a + b + aIn + bIn) / 4f;
+            var centre = (a + b + aIn + bIn) / 4f;
             // Doubling the wall's centre and taking away window mirrors window through that
             // centre. Quad turns the normal away from the mirrored point, which leaves it pointing
             // toward window.
-            Quad(verts, normals, tris, a, b, bIn, aIn, (crown * 2f) - window);
+            Quad(verts, normals, tris, a, b, bIn, aIn, (centre * 2f) - window);
         }
 
         private static Mesh Build(
