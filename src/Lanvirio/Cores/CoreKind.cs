@@ -18,7 +18,7 @@ internal sealed class CoreKind
     {
       // Light colours are scaled past 1, so they can glow brighter than plain white: (1, 0.55,
       // 0.28) * 2.4 is (2.4, 1.32, 0.672).
-      Tier = CoreTier.L1, Prefab = "HaugrCore", Key = "haugr", Base = "SurtlingCore",
+      Tier = CoreTier.L1, Prefab = CoreInfo.L1Prefab, Key = "haugr", Base = "SurtlingCore",
       Needs = [ new CoreNeed(1, "core", ["SurtlingCore"]), new CoreNeed(5, "copper", ["Copper"]) ],
       Creature = "enemy_troll", Colour = new Color(1f, 0.78f, 0.28f), Mood = CoreMood.Heartbeat,
       Skins = [ new CoreShape.Skin { Name = "ore", Picture = SkinPicture.Seam, Light = new Color(1f, 0.55f, 0.28f) * 2.4f, Way = SkinWay.Spread, Most = 1f, Size = 0.9f, Round = 20f } ],
@@ -26,7 +26,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L2, Prefab = "MyrrCore", Key = "myrr", Base = "SurtlingCore",
+      Tier = CoreTier.L2, Prefab = CoreInfo.L2Prefab, Key = "myrr", Base = "SurtlingCore",
       Needs = [ new CoreNeed(1, "core", ["SurtlingCore"]), new CoreNeed(10, "guck", ["Guck"]), new CoreNeed(2, "root", ["Root"]) ],
       Creature = "enemy_abomination", Colour = new Color(0.36f, 0.82f, 0.22f), Mood = CoreMood.Breathing,
       Skins = [
@@ -40,7 +40,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L3, Prefab = "HrimCore", Key = "hrim", Base = "BlackCore",
+      Tier = CoreTier.L3, Prefab = CoreInfo.L3Prefab, Key = "hrim", Base = "BlackCore",
       Needs = [ new CoreNeed(1, "core", ["SurtlingCore"]), new CoreNeed(5, "gland", ["FreezeGland"]), new CoreNeed(2, "crystal", ["Crystal"]) ],
       Creature = "enemy_stonegolem", Colour = new Color(0.30f, 0.62f, 1f),
       Skins = [
@@ -53,7 +53,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L4, Prefab = "VollrCore", Key = "vollr", Base = "SurtlingCore",
+      Tier = CoreTier.L4, Prefab = CoreInfo.L4Prefab, Key = "vollr", Base = "SurtlingCore",
       Needs = [ new CoreNeed(1, "core", ["SurtlingCore"]), new CoreNeed(10, "tar", ["Tar"]), new CoreNeed(1, "bjorn", ["UndeadBjornRibcage"]) ],
       Creature = "enemy_unbjorn", Colour = new Color(0.55f, 0.05f, 0.03f),
       ItemTint = new Color(0.42f, 0.03f, 0.02f), Darken = 0.26f, Glow = 3.2f, Smothered = true, Mood = CoreMood.Gutter,
@@ -68,7 +68,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L5, Prefab = "EitrCore", Key = "eitr", Base = "BlackCore",
+      Tier = CoreTier.L5, Prefab = CoreInfo.L5Prefab, Key = "eitr", Base = "BlackCore",
       Needs = [ new CoreNeed(1, "core", ["BlackCore"]), new CoreNeed(10, "eitr", ["Eitr"]) ],
       Creature = "enemy_gjall", Colour = new Color(0.58f, 0.34f, 1f), Mood = CoreMood.Surge,
       Skins = [ new CoreShape.Skin { Name = "smoke", Picture = SkinPicture.Clouds, EitrGlow = CoreShape.SmokeGlow, Way = SkinWay.Gather, DriftAcross = 0.04f, DriftDown = 0.065f, Most = 0.9f, Size = 0.8f } ],
@@ -80,7 +80,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L6, Prefab = "AskaCore", Key = "aska", Base = "SurtlingCore",
+      Tier = CoreTier.L6, Prefab = CoreInfo.L6Prefab, Key = "aska", Base = "SurtlingCore",
       // Flametal is accepted under either of its prefab names.
       Needs = [ new CoreNeed(1, "core", ["MoltenCore"]), new CoreNeed(5, "flametal", ["FlametalNew", "Flametal"]) ],
       Creature = "enemy_fallenvalkyrie", Colour = new Color(1f, 0.42f, 0.06f), Glow = 1.8f, Mood = CoreMood.Fire,
@@ -98,7 +98,7 @@ internal sealed class CoreKind
     },
     new CoreKind
     {
-      Tier = CoreTier.L7, Prefab = "FimbulCore", Key = "fimbul", Base = "BlackCore",
+      Tier = CoreTier.L7, Prefab = CoreInfo.L7Prefab, Key = "fimbul", Base = "BlackCore",
       // The frost core is accepted under either casing of its prefab name.
       Needs = [ new CoreNeed(1, "frost", ["FrostCore", "Frostcore"]), new CoreNeed(5, "gold", ["Gold"]) ],
       Creature = "enemy_trollfrost", Colour = new Color(0.90f, 0.94f, 1f), Glow = 2f, Mood = CoreMood.Aurora,
